@@ -1,0 +1,56 @@
+using System;
+using System.Net;
+using System.Net.Mail;
+using System.Threading.Tasks;
+
+
+using NLog;
+
+namespace Velrofen.Emailer.Emailer
+{
+    public class EmailControllerBase
+    {
+        #region Fields
+
+        protected
+
+            static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+
+        #endregion
+
+        #region Methods
+
+        /// <summary>
+        /// Returns false for a null message and for any exception during send, so callers see a
+        /// send failure as false rather than as an exception.
+        /// </summary>
+        protected async Task<bool> SendEmail(MailMessage mailMessage)
+        {
+            if (mailMessage == null)
+            {
+                return false;
+            }
+
+            try
+            {
+                // A new client is built on every call, on port 587, with fixed credentials.
+                var client = new SmtpClient("smtp.sendgrid.net", Convert.ToInt32(587))
+                {
+                    Credentials = new NetworkCredential("SMTP_USERNAME", "SMTP_PASSWORD")
+                };
+
+                
+                Logger.Trace($"Sending email '{mailMessage.Subject}'");
+                await client.SendMailAsync(mailMessage);
+
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        #endregion
+    }
+}
