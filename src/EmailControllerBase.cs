@@ -35,7 +35,7 @@ namespace Velrofen.Emailer.Emailer
             {
                 // A new client is built on every call, with fixed credentials; host and port come from
                 // SMTP_HOST and SMTP_PORT, else smtp.sendgrid.net and 587.
-                var client = new SmtpClient(Environment.GetEnvironmentVariable("SMTP_HOST") ?? "smtp.sendgrid.net", Convert.ToInt32(Environment.GetEnvironmentVariable("SMTP_PORT") ?? "587"))
+                using var client = new SmtpClient(Environment.GetEnvironmentVariable("SMTP_HOST") ?? "smtp.sendgrid.net", Convert.ToInt32(Environment.GetEnvironmentVariable("SMTP_PORT") ?? "587"))
                 {
                     Credentials = new NetworkCredential("SMTP_USERNAME", "SMTP_PASSWORD")
                 };

@@ -30,7 +30,7 @@ namespace Velrofen.Emailer.Emailer
                 {
                     toAddress = "recipient@mail.example";
                 }
-                MailMessage mailMessage = new MailMessage(new MailAddress("noreply@sender.example","Notifier-LC"), new MailAddress(toAddress, toName))
+                using MailMessage mailMessage = new MailMessage(new MailAddress("noreply@sender.example","Notifier-LC"), new MailAddress(toAddress, toName))
                 {
                     Subject = emailSubject,
                     IsBodyHtml = isHtml,
