@@ -33,11 +33,12 @@ namespace Velrofen.Emailer.Emailer
 
             try
             {
-                // A new client is built on every call, with fixed credentials; host and port come from
-                // SMTP_HOST and SMTP_PORT, else smtp.sendgrid.net and 587.
+                // A new client is built on every call, with fixed credentials over TLS; host and port
+                // come from SMTP_HOST and SMTP_PORT, else smtp.sendgrid.net and 587.
                 using var client = new SmtpClient(Environment.GetEnvironmentVariable("SMTP_HOST") ?? "smtp.sendgrid.net", Convert.ToInt32(Environment.GetEnvironmentVariable("SMTP_PORT") ?? "587"))
                 {
-                    Credentials = new NetworkCredential("SMTP_USERNAME", "SMTP_PASSWORD")
+                    Credentials = new NetworkCredential("SMTP_USERNAME", "SMTP_PASSWORD"),
+                    EnableSsl = true
                 };
 
                 

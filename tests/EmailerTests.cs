@@ -1,13 +1,9 @@
-using System;
 using System.Buffers;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
 using SmtpServer;
 using SmtpServer.Mail;
 using SmtpServer.Protocol;
@@ -17,7 +13,7 @@ using Xunit;
 
 public class EmailerTests : IDisposable
 {
-    record Received(string From, string[] To, string Text);
+    record Received(string From, string[] To, string Text, bool Secure);
 
     class Store : MessageStore
     {
@@ -28,7 +24,7 @@ public class EmailerTests : IDisposable
         {
             lock (Messages)
                 Messages.Add(new(transaction.From.AsAddress(), transaction.To.Select(m => m.AsAddress()).ToArray(),
-                    Encoding.UTF8.GetString(buffer.ToArray())));
+                    Encoding.UTF8.GetString(buffer.ToArray()), context.Pipe.IsSecure));
             return Task.FromResult(SmtpResponse.Ok);
         }
     }
@@ -36,11 +32,15 @@ public class EmailerTests : IDisposable
     readonly Store store = new();
     readonly CancellationTokenSource stop = new();
     readonly Emailer emailer = new();
+    readonly X509Certificate2 certificate = new CertificateRequest("CN=localhost", RSA.Create(), HashAlgorithmName.SHA256,
+        RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddHours(1));
 
     public EmailerTests()
     {
+#pragma warning disable SYSLIB0014
+        ServicePointManager.ServerCertificateValidationCallback = (_, c, _, _) => c.Equals(certificate);
         var port = FreePort();
-        var options = new SmtpServerOptionsBuilder().Endpoint(e => e.Endpoint(new IPEndPoint(IPAddress.Loopback, port))).Build();
+        var options = new SmtpServerOptionsBuilder().Endpoint(e => e.Endpoint(new IPEndPoint(IPAddress.Loopback, port)).Certificate(certificate)).Build();
         var services = new SmtpServer.ComponentModel.ServiceProvider();
         services.Add(store);
         _ = new SmtpServer.SmtpServer(options, services).StartAsync(stop.Token);
@@ -71,6 +71,7 @@ public class EmailerTests : IDisposable
         Assert.Contains("Subject: Hello subject", message.Text);
         Assert.Contains("Content-Type: text/plain", message.Text);
         Assert.EndsWith("\r\n\r\nHello body\r\n", message.Text);
+        Assert.True(message.Secure);
     }
 
     [Theory]
