@@ -21,8 +21,8 @@ namespace Velrofen.Emailer.Emailer
         #region Methods
 
         /// <summary>
-        /// Returns false for a null message and for any exception during send, so callers see a
-        /// send failure as false rather than as an exception.
+        /// Returns false for a null message; an exception during send reaches the caller, which logs
+        /// it and may retry.
         /// </summary>
         protected async Task<bool> SendEmail(MailMessage mailMessage)
         {
@@ -49,7 +49,7 @@ namespace Velrofen.Emailer.Emailer
             }
             catch (Exception)
             {
-                return false;
+                throw;
             }
         }
 

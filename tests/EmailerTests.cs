@@ -39,7 +39,11 @@ public class EmailerTests : IDisposable
     {
 #pragma warning disable SYSLIB0014
         ServicePointManager.ServerCertificateValidationCallback = (_, c, _, _) => c.Equals(certificate);
-        var port = FreePort();
+        Start(FreePort());
+    }
+
+    void Start(int port)
+    {
         var options = new SmtpServerOptionsBuilder().Endpoint(e => e.Endpoint(new IPEndPoint(IPAddress.Loopback, port)).Certificate(certificate)).Build();
         var services = new SmtpServer.ComponentModel.ServiceProvider();
         services.Add(store);
@@ -116,15 +120,24 @@ public class EmailerTests : IDisposable
         Assert.Equal(new[] { "recipient@mail.example" }, Assert.Single(store.Messages).To);
     }
 
-    [Theory]
-    [InlineData("no server", "to@mail.example", null)]
-    [InlineData("empty recipient", "", null)]
-    [InlineData("missing attachment", "to@mail.example", "/no/such/file.bin")]
-    public async Task FailuresReturnFalseAndSendNothing(string failure, string to, string attachment)
+    [Fact]
+    public async Task RetriesOnceWhenTheServerIsDown()
     {
-        if (failure == "no server")
-            Environment.SetEnvironmentVariable("SMTP_PORT", FreePort().ToString());
+        var port = FreePort();
+        Environment.SetEnvironmentVariable("SMTP_PORT", port.ToString());
+        var sending = Task.Run(() => emailer.CreateAndSendEmail("to@mail.example", "To", "Subject", "Body"));
+        await Task.Delay(2000);
+        Start(port);
 
+        Assert.True(await sending);
+        Assert.Single(store.Messages);
+    }
+
+    [Theory]
+    [InlineData("", null)]
+    [InlineData("to@mail.example", "/no/such/file.bin")]
+    public async Task FailuresReturnFalseAndSendNothing(string to, string attachment)
+    {
         Assert.False(await emailer.CreateAndSendEmail(to, "To", "Subject", "Body",
             attachments: attachment == null ? null : new[] { attachment }));
         Assert.Empty(store.Messages);
