@@ -12,9 +12,7 @@ namespace Velrofen.Emailer.Emailer
     {
         #region Fields
 
-        protected
-
-            static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+        protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
         #endregion
 
